@@ -156,12 +156,7 @@ namespace Cydevik.RFID
         [System.Runtime.InteropServices.DllImport("bbappapi.dll", EntryPoint = "BBRFReader_GetSAMData")]
         private static extern bool BBRFReader_GetSAMData(Byte[] pbyResultBuf);
 
-        /// <summary>
-        /// The native function bound here is the same BBRFReader_GetSAMData entry point used above,
-        /// declared with a second UInt32 parameter; both declarations must stay consistent with
-        /// what that one export accepts.
-        /// </summary>
-        [System.Runtime.InteropServices.DllImport("bbappapi.dll", EntryPoint = "BBRFReader_GetSAMData")]
+        [System.Runtime.InteropServices.DllImport("bbappapi.dll", EntryPoint = "BBRFReader_GetSAMDataTimeout")]
         private static extern bool BBRFReader_GetSAMDataTimeout(Byte[] pbyResultBuf, UInt32 dwTimeout);
 
         [System.Runtime.InteropServices.DllImport("bbappapi.dll", EntryPoint = "BBRFReader_GetICStatus")]
