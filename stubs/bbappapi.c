@@ -258,24 +258,25 @@ int BBRFReader_CloseICComm(void)
     return 1;
 }
 
-int BBRFReader_ICPowerOn(int bIsSAM, const uint8_t *pbyInputParam, uint8_t *pbyResultBuf)
+/* Powers the slot on or off and answers with the slot byte, then the input bytes. */
+static int Power(int bIsSAM, int bOn, const uint8_t *pbyInputParam, uint8_t *pbyResultBuf)
 {
     uint8_t bySlot = bIsSAM ? 1 : 0;
     if (!icCommOpen)
         return 0;
-    slotPowered[bySlot] = 1;
+    slotPowered[bySlot] = bOn;
     Reply(pbyResultBuf, &bySlot, 1, pbyInputParam);
     return 1;
 }
 
+int BBRFReader_ICPowerOn(int bIsSAM, const uint8_t *pbyInputParam, uint8_t *pbyResultBuf)
+{
+    return Power(bIsSAM, 1, pbyInputParam, pbyResultBuf);
+}
+
 int BBRFReader_ICPowerDown(int bIsSAM, uint8_t *pbyResultBuf)
 {
-    uint8_t bySlot = bIsSAM ? 1 : 0;
-    if (!icCommOpen)
-        return 0;
-    slotPowered[bySlot] = 0;
-    Reply(pbyResultBuf, &bySlot, 1, NULL);
-    return 1;
+    return Power(bIsSAM, 0, NULL, pbyResultBuf);
 }
 
 int BBRFReader_ICChangePPS(int bIsSAM, const uint8_t *pbyInputParam, uint8_t *pbyResultBuf)
