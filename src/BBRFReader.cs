@@ -427,12 +427,11 @@ namespace Cydevik.RFID
 
         /// <summary>
         /// byLengthOfData is passed by ref, so the caller's variable holds the length reported by
-        /// the native side after the call. The bool result of the import is discarded, so success
-        /// cannot be seen from here.
+        /// the native side after the call; both are valid only when the result is true.
         /// </summary>
-        public void GetICVersion(SByte[] pGetVersion, ref byte byLengthOfData)
+        public bool GetICVersion(SByte[] pGetVersion, ref byte byLengthOfData)
         {
-            BBRFReader_GetICVersion(pGetVersion, ref byLengthOfData);
+            return BBRFReader_GetICVersion(pGetVersion, ref byLengthOfData);
         }
 
         /// <summary>
